@@ -2,6 +2,7 @@ using System;
 using MySql.Data.MySqlClient;
 using System.Net;
 using System.Net.Mail;
+using System.Configuration;
 
 namespace PlanNotification
 {
@@ -31,12 +32,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -166,12 +167,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -301,12 +302,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -436,12 +437,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -571,12 +572,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -698,12 +699,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -825,12 +826,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
@@ -952,12 +953,12 @@ namespace PlanNotification
 
             SmtpClient client = new SmtpClient();
             client.Port = 587;
-            client.Host = "smtp.office365.com";
+            client.Host = ConfigurationManager.AppSettings["SmtpHost"];
             client.EnableSsl = true;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            client.Credentials = new NetworkCredential("reminders@contracts.example", "<SMTP_PASSWORD>");
+            client.Credentials = new NetworkCredential("reminders@contracts.example", ConfigurationManager.AppSettings["SmtpPassword"]);
 
-            string constr = "Server=contracts-db.mysql.example;Database=contract_db;Uid=mysqladmin@contracts-db;Pwd=<DB_PASSWORD>;";
+            string constr = ConfigurationManager.ConnectionStrings["contract_db"].ConnectionString;
             MySqlConnection conn = new MySqlConnection(constr);
             MySqlConnection connTo = new MySqlConnection(constr);
 
