@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts what PlanNotification runs against here: MariaDB with contract_db.
+# Starts what PlanNotification runs against here: MariaDB with contract_db, and the SMTP stand-in.
 # Run it as root; run twice, it does no harm.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -16,3 +16,10 @@ create user if not exists '$user'@'localhost' identified by '$pass';
 grant all on contract_db.* to '$user'@'localhost';
 SQL
 mariadb contract_db < src/PlanNotification/contract_db.sql
+# The SMTP stand-in (stubs/SmtpStub), in the background, until port 587 answers.
+if ! (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
+    dotnet build stubs/SmtpStub >/dev/null
+    (cd stubs/SmtpStub && nohup dotnet bin/Debug/net10.0/SmtpStub.dll ../../src/PlanNotification/App.config >>smtpstub.log 2>&1 &)
+    for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null && break; sleep 1; done
+fi
+(exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null
