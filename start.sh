@@ -17,9 +17,10 @@ grant all on contract_db.* to '$user'@'localhost';
 SQL
 mariadb contract_db < src/PlanNotification/contract_db.sql
 # The SMTP stand-in (stubs/SmtpStub), in the background, until port 587 answers.
-if ! (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
+smtp_answers() { (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; }
+if ! smtp_answers; then
     dotnet build stubs/SmtpStub >/dev/null
     (cd stubs/SmtpStub && exec nohup dotnet bin/Debug/net10.0/SmtpStub.dll ../../src/PlanNotification/App.config >>smtpstub.log 2>&1) &
-    for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null && break; sleep 1; done
+    for i in $(seq 60); do smtp_answers && break; sleep 1; done
 fi
-(exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null
+smtp_answers
