@@ -61,8 +61,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -196,8 +199,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -331,8 +337,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -466,8 +475,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -601,8 +613,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -728,8 +743,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -855,8 +873,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 
@@ -982,8 +1003,11 @@ namespace PlanNotification
                     string toEmail = rdrTo.GetString(1);
                     string toPos = rdrTo.GetString(2);
 
-                    MailAddress toAddress = new MailAddress(toEmail);
-                    mailMessage.To.Add(toAddress);
+                    MailAddress toAddress;
+                    if (MailAddress.TryCreate(toEmail, out toAddress))
+                        mailMessage.To.Add(toAddress);
+                    else
+                        Console.WriteLine("Invalid email address for " + toName + " : " + toEmail);
                 }
             }
 

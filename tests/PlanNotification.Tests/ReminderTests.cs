@@ -22,8 +22,8 @@ namespace PlanNotification.Tests
 
         record Mail(string Subject, string To, string Body);
 
-        // Empties contract_db and the outbox, adds three employees (Cy unsubscribed) and the rows, runs the
-        // program; returns what it printed and the mails that the stand-in received, by subject.
+        // Empties contract_db and the outbox, adds four employees (Cy unsubscribed, Di's address malformed) and the
+        // rows, runs the program; returns what it printed and the mails that the stand-in received, by subject.
         static (string Output, Dictionary<string, Mail> Mails) Run(string rows)
         {
             string constr = XDocument.Load(ProgramDll + ".config").Descendants("add")
@@ -33,7 +33,8 @@ namespace PlanNotification.Tests
                 conn.Open();
                 new MySqlCommand("delete from contract; delete from license; delete from employee; delete from company; delete from branch; " +
                     "insert into employee values (1, 'Ann', 'ann@contracts.example', 'Counsel', 1), " +
-                    "(2, 'Bob', 'bob@contracts.example', 'Clerk', 1), (3, 'Cy', 'cy@contracts.example', 'Intern', 0); " + rows, conn).ExecuteNonQuery();
+                    "(2, 'Bob', 'bob@contracts.example', 'Clerk', 1), (3, 'Cy', 'cy@contracts.example', 'Intern', 0), " +
+                    "(4, 'Di', 'di.contracts.example', 'Clerk', 1); " + rows, conn).ExecuteNonQuery();
             }
             foreach (string eml in Directory.GetFiles(Outbox, "*.eml")) File.Delete(eml);
 
